@@ -54,8 +54,7 @@ public class ConsoleApplicationTests
         Assert.EndsWith("\nafter\n", output);
 
         output = Run("--ignore-pre-convert-commands", "--ignore-post-convert-commands", project).Output;
-        Assert.DoesNotContain(this.directory + "\n", output);
-        Assert.DoesNotContain("after", output);
+        Assert.Equal(this.directory + "/output/Demo.bfsar\n" + this.directory + "/output/Demo.fsid\n", output);
 
         var result = Run(CopyDemo("Demo.fspj", "echo before", "exit 3"));
         Assert.Equal((1, "/bin/sh -c exit 3 failed with exit code 3\n", false), (result.ExitCode, result.Error, Directory.Exists(this.directory + "/output")));
