@@ -23,14 +23,14 @@ namespace BraraTia.SoundProjectConverter
             // 起動時に 1 回実行
             ComponentConfigurationCafe.Instance.Initialize();
 
-            var intermediateOutputraits = CreateIntermediateOutputTraits();
+            var intermediateOutputTraits = CreateIntermediateOutputTraits();
 
             documentService = new DocumentService(CreateDocumentServiceTraits());
-            projectService = new SoundProjectService(documentService, intermediateOutputraits);
-            bankServices = new BankServiceManager(documentService, intermediateOutputraits);
+            projectService = new SoundProjectService(documentService, intermediateOutputTraits);
+            bankServices = new BankServiceManager(documentService, intermediateOutputTraits);
 
             convertService = new SoundProjectConvertService(
-                CreateConversionTraits(intermediateOutputraits, null),
+                CreateConversionTraits(intermediateOutputTraits, null),
                 new DirectInvoker(),
                 bankServices
             );
@@ -307,7 +307,7 @@ namespace BraraTia.SoundProjectConverter
         }
 
         private SoundProjectConversionTraits CreateConversionTraits(
-            SoundIntermediateOutputTraits intermediateOutputraits,
+            SoundIntermediateOutputTraits intermediateOutputTraits,
             SoundBinaryOutputTraits binaryOutputTraits
         )
         {
@@ -317,7 +317,7 @@ namespace BraraTia.SoundProjectConverter
 
             var result = new SoundProjectConversionTraits(false);
 
-            result.IntermediateOutputTraits = (intermediateOutputraits != null) ? intermediateOutputraits : CreateIntermediateOutputTraits();
+            result.IntermediateOutputTraits = (intermediateOutputTraits != null) ? intermediateOutputTraits : CreateIntermediateOutputTraits();
             result.BinaryOutputTraits = (binaryOutputTraits != null) ? binaryOutputTraits : CreateBinaryOutputTraits();
 
             result.BinaryFileInfo = new BinaryFileInfo()
